@@ -1,0 +1,14 @@
+using System.Windows.Automation;
+using LorraVia.Diagnostics;
+using LorraVia.Native;
+using WinClipboard = System.Windows.Clipboard;
+
+namespace LorraVia.Output;
+
+public enum PasteOutcome
+{
+    Pasted,
+    Copied,
+    Failed,
+    NotPasted
+}

@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace LorraVia.Storage;
+
+public enum HistoryKind
+{
+    Dictation,
+    Action,
+    Surface
+}
