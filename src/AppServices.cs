@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Threading;
@@ -143,7 +144,7 @@ public sealed class AppServices : IDisposable
             LogKeyState(paused ? "paused" : "resumed");
         };
         _tray.Quit += () => System.Windows.Application.Current.Shutdown();
-        _tray.OpenSummer += Platform.DorleTecLauncher.Open;
+        _tray.OpenSummer += Platform.SummerEngineLauncher.Open;
 
         Voice.ListeningChanged += _ => RefreshTray();
         Voice.SignInRequested += () => HandleCommand("signin");
@@ -408,7 +409,7 @@ public sealed class AppServices : IDisposable
 
     /// <summary>The sign-in card's three states, for taking screenshots without a browser
     /// round trip.</summary>
-    internal void ForceSignInForScreenshots(SignInPhase phase, string message)
+    internal void ForceSignInForScreenshots(SignInPhase phase, string? message = null)
     {
         SignInState = phase;
         SignInMessage = message;

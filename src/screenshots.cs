@@ -130,7 +130,7 @@ public static class Screenshots
                     app.Status.ForceForScreenshots(issues);
                     tray.SetStatusLine(app.Status.Message);
                     tray.SetNextStep(app.Status.Top is { } top ? app.Status.TrayAction(top) : null, () => { });
-                    tray.SetState(issues.Length == 0 ? Tray.State.Ready : Tray.State.Unavailable, "");
+                    tray.SetState(issues.Length == 0 ? Tray.State.Idle : Tray.State.Off, "");
                     tray.SetTalkKeyHint(app.Status.KeyText);
                     var menu = tray.BuildMenuForScreenshot();
                     await Render(menu, ShotPath(name));
@@ -146,7 +146,7 @@ public static class Screenshots
                 PasteLastKeys = "Win + Alt + V",
             };
             var bar = new CommandBar(new ActionContext(target, "Their going to the park tomorow, weather permitting."),
-                runner, _ => Task.CompletedTask, _ => Task.CompletedTask, imageView: true);
+                runner, _ => Task.CompletedTask, _ => Task.CompletedTask, forScreenshot: true);
             await Render(bar, ShotPath("15-actions-bar"));
             bar.ShowResultForScreenshot("Fix spelling and grammar", "They're going to the park tomorrow, weather permitting.");
             await Render(bar, ShotPath("16-actions-bar-result"));
@@ -157,20 +157,20 @@ public static class Screenshots
             { SignedIn = () => false,
                 PasteLastKeys = "Win + Alt + V" };
             var outBar = new CommandBar(new ActionContext(target, "Their going to the park tomorow, weather permitting."),
-                outRunner, _ => Task.CompletedTask, _ => Task.CompletedTask, imageView: true);
+                outRunner, _ => Task.CompletedTask, _ => Task.CompletedTask, forScreenshot: true);
             await Render(outBar, ShotPath("15b-actions-bar-signed-out"));
             outBar.Close();
 
             // The chooser: no selected text, so the bar shows its choices.
             var chooser = new CommandBar(new ActionContext(target, null), runner,
-                _ => Task.CompletedTask, _ => Task.CompletedTask, imageView: true);
-            chooser.ShowChoicesForScreenshot(runner.ItemsFor(new ActionContext(target, null), smartFirst: true));
+                _ => Task.CompletedTask, _ => Task.CompletedTask, forScreenshot: true);
+            chooser.ShowChoicesForScreenshot(runner.ItemsFor(new ActionContext(target, null), choosingBoard: true));
             await Render(chooser, ShotPath("15c-actions-bar-open-board"));
             chooser.Close();
 
             // A browser with nothing selected.
             var ask = new ActionContext(target with { ProcessName = "chrome" }, null);
-            var empty = new CommandBar(ask, runner, _ => Task.CompletedTask, _ => Task.CompletedTask, imageView: true);
+            var empty = new CommandBar(ask, runner, _ => Task.CompletedTask, _ => Task.CompletedTask, forScreenshot: true);
             await Render(empty, ShotPath("17-actions-bar-no-selection"));
             empty.Close();
 

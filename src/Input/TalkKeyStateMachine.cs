@@ -61,7 +61,7 @@ public sealed class TalkKeyStateMachine
     public int? PasteLastVk { get; set; } = Vk.V;
 
     /// A key that, pressed during a recording, triggers
-    /// <see cref="TalkCommand.MakeAssistantNoise"/>. Null disables it.
+    /// <see cref="TalkCommand.Playtest"/>. Null disables it.
     public int? PlaytestVk { get; set; }
 
     public Phase State { get; private set; } = Phase.Idle;
@@ -135,9 +135,9 @@ public sealed class TalkKeyStateMachine
                     // them through would type a letter.
                     if (swallow) _swallowedDown.Add(vk);
                     if (ModeKeyHeld()) _modeKeyUsed = true;
-                    var cmdStart = AskHeld()   ? TalkCommand.StartAsk
-                                 : SmartHeld() ? TalkCommand.StartSmartTalk
-                                 :               TalkCommand.StartTalkMode;
+                    var cmdStart = AskHeld()   ? TalkCommand.Ask
+                                 : SmartHeld() ? TalkCommand.Smart
+                                 :               TalkCommand.Start;
                     return new KeyDecision(cmdStart, swallow, false);
                 }
                 if (vk == Vk.Escape && CancelArmed && !isAutoRepeat)
@@ -150,11 +150,11 @@ public sealed class TalkKeyStateMachine
                 // reach whatever's focused.
                 if (ChoiceArmed && !isAutoRepeat)
                 {
-                    if ((vk == Vk.Enter || vk == Vk.Escape) && _pressed.Count == 1)
+                    if ((vk == Vk.Return || vk == Vk.Escape) && _pressed.Count == 1)
                     {
                         ChoiceArmed = false;
                         _swallowedDown.Add(vk);
-                        return new KeyDecision(vk == Vk.Enter ? TalkCommand.SubmitChoices : TalkCommand.CancelChoices, true, false);
+                        return new KeyDecision(vk == Vk.Return ? TalkCommand.ChoiceCopy : TalkCommand.ChoiceKeep, true, false);
                     }
                 }
                 return KeyDecision.Pass;
@@ -189,7 +189,7 @@ public sealed class TalkKeyStateMachine
                 if (PlaytestVk is { } playtestVk && vk == playtestVk)
                 {
                     _swallowedDown.Add(vk);
-                    return new KeyDecision(isAutoRepeat ? TalkCommand.None : TalkCommand.MakeAssistantNoise, true, false);
+                    return new KeyDecision(isAutoRepeat ? TalkCommand.None : TalkCommand.Playtest, true, false);
                 }
                 // Pressing the ask key mid-recording switches it to ask mode.
                 if (IsAskKey(vk))
@@ -329,9 +329,9 @@ public sealed class TalkKeyStateMachine
                 if (inChord)
                 {
                     State = AnyChordKeyPressed() ? Phase.WaitRelease : Phase.Idle;
-                    decision.Command = now - _heldSince >= MinHold
-                        ? TalkCommand.StopAndTranscribe
-                        : TalkCommand.Discard;
+                    decision = decision with { Command = now - _heldSince >= MinHold
+                        ? TalkCommand.Finish
+                        : TalkCommand.Abandon };
                 }
                 break;
             case Phase.WaitRelease:

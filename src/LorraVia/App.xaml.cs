@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using LorraVia.Input;
 using LorraVia.Platform;

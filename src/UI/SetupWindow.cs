@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using LorraVia.Audio;
 using LorraVia.Platform;
-using LorraVia.Settings;
 using LorraVia.Summer;
 
 namespace LorraVia.UI;

@@ -107,7 +107,7 @@ public partial class TrayMenu : Window
 
         var handle = new WindowInteropHelper(this).Handle;
         SetWindowPos(handle, new IntPtr(HWND_TOPMOST), left, top, 0, 0, SWP_NOSIZE);
-        Foreground.Bring(handle);
+        LorraVia.Native.Foreground.Bring(handle);
         Activate();
 
         var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(120));

@@ -8,7 +8,7 @@ namespace LorraVia.Actions;
 
 /// <summary>Everything known about the pasteable target right now. Built on the UI thread, handed to
 /// actions, which may do main-thread work of their own.</summary>
-public sealed record ActionContext(PasteTarget Target, string Selection, SurfaceInfo? Surface)
+public sealed record ActionContext(PasteTarget Target, string Selection, SurfaceInfo? Surface = null)
 {
     public bool HasSelection => !string.IsNullOrWhiteSpace(Selection);
 
@@ -83,5 +83,5 @@ public abstract record ActionOutcome
 {
     public sealed record Text(string Value) : ActionOutcome;     // show in the palette, offer insertion
     public sealed record Choose(bool Board) : ActionOutcome;     // the user picks where it goes
-    public sealed record Done(string Message) : ActionOutcome;   // toast, close
+    public sealed record Done(string? Message = null) : ActionOutcome;   // toast, close
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -47,7 +48,7 @@ public static class Paster
                 return PasteOutcome.NotPasted;
             }
             return await SetClipboardTextAsync(text, excludeFromHistory: false)
-                ? PasteOutcome.CopiedToClipboard
+                ? PasteOutcome.Copied
                 : PasteOutcome.Failed;
         }
 
@@ -98,12 +99,12 @@ public static class Paster
         if (Win32.IsCurrentProcessElevated() == false && target.ProcessId != 0 && Win32.IsProcessElevated(target.ProcessId) != false)
         {
             // No snapshot is taken: the plain text only goes onto the clipboard.
-            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.CopiedToClipboard : PasteOutcome.Failed;
+            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.Copied : PasteOutcome.Failed;
         }
 
         if (!IsInFront(target))
         {
-            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.CopiedToClipboard : PasteOutcome.Failed;
+            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.Copied : PasteOutcome.Failed;
         }
 
         ClipboardSnapshot snapshot = ClipboardSnapshot.Take();
@@ -170,7 +171,7 @@ public static class Paster
 
         if (done == 0)
         {
-            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.CopiedToClipboard : PasteOutcome.Failed;
+            return await SetClipboardTextAsync(plainText, excludeFromHistory: false) ? PasteOutcome.Copied : PasteOutcome.Failed;
         }
         return done == parts.Count ? PasteOutcome.Pasted : PasteOutcome.Failed;
     }

@@ -1,5 +1,4 @@
 using System.Windows.Automation;
-using LorraVia.Diagnostics;
 using LorraVia.Native;
 using WinClipboard = System.Windows.Clipboard;
 

@@ -162,7 +162,7 @@ public partial class PillWindow : Window
     /// <summary>Feed from audio callback; amplitude is smoothed here, peak held briefly.</summary>
     public void PushLevel(float level) => _latestLevel = MathF.Max(_latestLevel * 0.6f, level);
 
-    public void ShowListening(bool handsFree, string? surface)
+    public void ShowListening(bool handsFree, string? surface = null)
     {
         _hideTimer.Stop();
         Uncollapse();

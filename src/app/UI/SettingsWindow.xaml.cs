@@ -660,7 +660,7 @@ public partial class SettingsWindow : Window
             : "So LorraVia can hear you, only while you hold the key.";
     }
 
-    private void OnMicTurnOnClick(object sender, RoutedEventArgs e) => MicrophoneGuide.Show(force: true);
+    private void OnMicTurnOnClick(object sender, RoutedEventArgs e) => MicrophoneGuide.Show(openSettings: true);
 
     private void OnCircleChanged(object sender, RoutedEventArgs e)
     {
