@@ -1,4 +1,7 @@
+using System.IO;
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using LorraVia.Platform;
 
 namespace LorraVia.Storage;
 
@@ -15,8 +18,12 @@ public enum HistoryKind
 /// </summary>
 public sealed class Settings
 {
-    // Read-only members (HistoryLimit, EffectivePolishPrompt) come from the code, not the file.
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, IgnoreReadOnlyProperties = true };
+    // Read-only members (HistoryLimit, EffectivePolishPrompt) come from the code, not the file;
+    // the relaxed encoder keeps "Ctrl+Win" and people's own prompts readable in the data folder.
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true, IgnoreReadOnlyProperties = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+    };
 
     private string _path = "";
 
@@ -79,7 +86,7 @@ public sealed class Settings
         {
             if (File.Exists(path)) settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(path), Json);
         }
-        catch (Exception e) { Platform.Log.Error("Settings file unreadable, using the defaults", e); }
+        catch (Exception e) { Log.Error("Settings file unreadable, using the defaults", e); }
 
         var loaded = settings is not null;
         settings ??= new Settings();
@@ -93,11 +100,10 @@ public sealed class Settings
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             var tmp = _path + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json));
             File.Move(tmp, _path, overwrite: true);
         }
-        catch (Exception e) { Platform.Log.Error("Settings not saved", e); }
+        catch (Exception e) { Log.Error("Settings not saved", e); }
     }
 }
