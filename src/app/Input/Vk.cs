@@ -60,6 +60,7 @@ public static class Vk
             if (c is >= 'A' and <= 'Z' or >= '0' and <= '9') return c;
         }
         if (token.StartsWith('f') && int.TryParse(token[1..], out var n) && n is >= 1 and <= 24) return F1 + n - 1;
+        if (token.StartsWith("0x") && int.TryParse(token[2..], System.Globalization.NumberStyles.HexNumber, null, out var hex)) return hex;
         return token switch
         {
             "space" => Space,
