@@ -66,9 +66,13 @@ public sealed class ThemeManager : IDisposable
         Apply();
     });
 
-    /// <summary>Both schemes, one after the other, whatever Windows is set to.</summary>
+    /// <summary>Both schemes, one after the other, whatever Windows is set to. Screenshots never run
+    /// AppServices.Start, which themes every window as it loads, so the first call does that here.</summary>
     public void ForceForScreenshots(bool dark)
     {
+        if (_forced == null)
+            EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+                new RoutedEventHandler((s, _) => ApplyTitleBar((Window)s)));
         _forced = dark;
         Apply();
     }
