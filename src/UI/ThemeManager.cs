@@ -81,10 +81,13 @@ public sealed class ThemeManager : IDisposable
     /// colours of its own would keep the system's white too, so it gets the theme's paper and ink.</summary>
     public void ApplyTitleBar(Window window)
     {
+        // A window that paints its own card (the command bar's white one) keeps its own text colour too.
         if (window.ReadLocalValue(Window.BackgroundProperty) == DependencyProperty.UnsetValue)
+        {
             window.SetResourceReference(Window.BackgroundProperty, "Paper");
-        if (window.ReadLocalValue(Window.ForegroundProperty) == DependencyProperty.UnsetValue)
-            window.SetResourceReference(Window.ForegroundProperty, "Ink");
+            if (window.ReadLocalValue(Window.ForegroundProperty) == DependencyProperty.UnsetValue)
+                window.SetResourceReference(Window.ForegroundProperty, "Ink");
+        }
         int on = _dark ? 1 : 0;
         DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, sizeof(int));
     }
