@@ -24,7 +24,7 @@ public sealed class BridgeTests : IDisposable
     [InlineData(null, false, "/voice", HttpStatusCode.Unauthorized)]
     [InlineData(null, true, "/other", HttpStatusCode.NotFound)]
     [InlineData("https://evil.example", false, "/voice", HttpStatusCode.Forbidden)]
-    public async Task A_client_without_token_or_allowed_origin_or_path_is_refused(string? origin, bool token, string path, HttpStatusCode status)
+    public async Task AClientWithoutTokenOrAllowedOriginOrPathIsRefused(string? origin, bool token, string path, HttpStatusCode status)
     {
         using var server = StartServer();
         Assert.Equal(server.Port, Discover().Port);
@@ -33,7 +33,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task Hello_with_the_token_gets_ready_then_the_status()
+    public async Task HelloWithTheTokenGetsReadyThenTheStatus()
     {
         using var server = StartServer();
         server.StatusProvider = () => new JsonObject { ["type"] = "status", ["talkKey"] = "Alt+Win" };
@@ -47,7 +47,7 @@ public sealed class BridgeTests : IDisposable
     [Theory]
     [InlineData("wrong", 1, "token")]
     [InlineData(null, 2, "version")]
-    public async Task Hello_with_a_wrong_token_or_version_is_closed(string? token, int version, string code)
+    public async Task HelloWithAWrongTokenOrVersionIsClosed(string? token, int version, string code)
     {
         using var server = StartServer();
         using var ws = await ConnectAsync();
@@ -59,7 +59,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task Set_keys_from_the_engine_reaches_the_handler_and_from_a_page_is_ignored()
+    public async Task SetKeysFromTheEngineReachesTheHandlerAndFromAPageIsIgnored()
     {
         using var server = StartServer();
         var asked = new List<string?>();
@@ -78,7 +78,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task A_focused_page_becomes_the_surface_asks_for_a_capture_and_receives_it()
+    public async Task AFocusedPageBecomesTheSurfaceAsksForACaptureAndReceivesIt()
     {
         using var server = StartServer();
         var changed = Signal<bool>();
@@ -106,7 +106,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task Ask_Summer_goes_into_the_engine_else_opens_the_Studio()
+    public async Task AskSummerGoesIntoTheEngineElseOpensTheStudio()
     {
         using var server = StartServer();
         Uri? opened = null;
@@ -125,7 +125,7 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task A_playtest_note_goes_to_the_engine_else_a_board_that_takes_it_else_the_folder()
+    public async Task APlaytestNoteGoesToTheEngineElseABoardThatTakesItElseTheFolder()
     {
         using var server = StartServer();
         var notes = new PlaytestNotes(server) { Folder = _dir };

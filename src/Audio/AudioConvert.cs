@@ -30,7 +30,7 @@ public static class AudioConvert
         var writer = new BinaryWriter(output);
         var block = new float[Rate * channels];
         int read;
-        while ((read = samples.Read(block, 0, block.Length)) > 0)
+        while ((read = samples.Read(block)) > 0)
         {
             for (int frame = 0; frame + channels <= read; frame += channels)
             {
@@ -52,7 +52,7 @@ public static class AudioConvert
         var block = new float[4096];
         float peak = 0;
         int read;
-        while ((read = samples.Read(block, 0, block.Length)) > 0)
+        while ((read = samples.Read(block)) > 0)
         {
             for (int i = 0; i < read; i++)
             {
