@@ -13,9 +13,9 @@ public sealed class SpringEase : EasingFunctionBase
     /// so it ends settled rather than cut off mid-swing.</summary>
     public Duration SettleTime { get; } = new(TimeSpan.FromMilliseconds(450));
 
-    // About 9% past the target at 40% of the way. 2.5π puts a zero of the cosine at t = 1,
+    // About 9% past the target at 30% of the way. 2.5π puts a zero of the cosine at t = 1,
     // so the curve ends exactly on 1 and the last frame does not jump.
-    protected override double EaseInCore(double t) => 1 - Math.Exp(-6 * t) * Math.Cos(2.5 * Math.PI * t);
+    protected override double EaseInCore(double t) => 1 - Math.Exp(-7 * t) * Math.Cos(2.5 * Math.PI * t);
 
     protected override Freezable CreateInstanceCore() => new SpringEase();
 }
