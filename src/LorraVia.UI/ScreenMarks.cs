@@ -165,6 +165,7 @@ public sealed class ScreenMarks
     readonly DispatcherTimer _sampler = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(1000.0 / 60.0) };
     readonly List<Win32.POINT> _trail = [];
     bool _marking;
+    bool _shortcut;                                          // Control went into a shortcut: no mark until every key is up
     DateTime _recordingStart;
 
     /// <summary>
@@ -232,16 +233,17 @@ public sealed class ScreenMarks
     public void OnKey(int vk, bool down)
     {
         if (down) _down.Add(vk); else _down.Remove(vk);
+        if (_down.Count == 0) _shortcut = false;
         if (!IsArmed) return;
 
-        bool held = _down.Count > 0 && _down.All(k => k is Win32.VK_LCONTROL or Win32.VK_RCONTROL);
+        bool held = !_shortcut && _down.Count > 0 && _down.All(k => k is Win32.VK_LCONTROL or Win32.VK_RCONTROL);
 
         if (held && !_marking) StartMark();
         else if (!held && _marking)
         {
             // Another key pressed while Control is still down makes it a shortcut, not a mark.
             bool another = _down.Any(k => k is Win32.VK_LCONTROL or Win32.VK_RCONTROL);
-            if (another) CancelMark();
+            if (another) { CancelMark(); _shortcut = true; }
             else FinishMark();
         }
     }
