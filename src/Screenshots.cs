@@ -204,7 +204,7 @@ public static class Screenshots
                 samples.Append($"{clock.ElapsedMilliseconds} ms: {pill.PillWidth:0}\n");
             }
             await ScreenPill("26-pill-pasted", () => { });
-            File.WriteAllText(Path.Combine(folder, "pill-widths-" + (dark ? "dark" : "light") + ".txt"),
+            File.WriteAllText(Path.Combine(folder, "pill-widths-" + mode + ".txt"),
                 $"talking {talking}\nwriting {writing}\ndone {pill.PillWidth}\ncollapse:\n{samples}");
             await ScreenPill("27-pill-copied", () => pill.ShowMessage("Copied. Press Ctrl+V to paste."));
             await ScreenPill("28-pill-error", () => pill.ShowMessage(

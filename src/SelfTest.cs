@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Interop;
 using Microsoft.Win32;
+using LorraVia.Input;
 using LorraVia.Native;
 using LorraVia.Output;
 using LorraVia.Platform;
@@ -78,17 +79,17 @@ public static class SelfTest
             {
                 await Focus(window, box);
                 box.Text = "";
-                Key(0xE2, down: true);
+                Key(Vk.Oem102, down: true);
                 await Task.Delay(80);
-                Key(0x20, down: true);
-                Key(0x20, down: false);
+                Key(Vk.Space, down: true);
+                Key(Vk.Space, down: false);
                 await Task.Delay(40);
-                Key(0xE2, down: false);
+                Key(Vk.Oem102, down: false);
                 await Task.Delay(1200);
                 var listening = app.Voice.IsListening;
-                Key(0xE2, down: true);
+                Key(Vk.Oem102, down: true);
                 await Task.Delay(80);
-                Key(0xE2, down: false);
+                Key(Vk.Oem102, down: false);
                 var text = await WaitFor(() => box.Text.Contains(Expected) ? box.Text : null, 30);
                 var clean = !box.Text.StartsWith(" ");
                 return (ok: listening && text != null && clean, $"listening with the keys up: {listening}; pasted: {text != null}; no stray space: {clean}");
@@ -99,12 +100,12 @@ public static class SelfTest
                 await Focus(window, box);
                 box.Text = "";
                 var before = app.History.Recent(1).FirstOrDefault()?.Id ?? 0;
-                Key(0xE2, down: true);
+                Key(Vk.Oem102, down: true);
                 await Task.Delay(500);
-                Key(0x1B, down: true); // Esc while the talk key is still held
-                Key(0x1B, down: false);
+                Key(Vk.Escape, down: true); // Esc while the talk key is still held
+                Key(Vk.Escape, down: false);
                 await Task.Delay(60);
-                Key(0xE2, down: false);
+                Key(Vk.Oem102, down: false);
                 await Task.Delay(4000);
                 var after = app.History.Recent(1).FirstOrDefault()?.Id ?? 0;
                 return (ok: box.Text.Length == 0 && after == before && !app.Voice.IsListening, $"box empty: {box.Text.Length == 0}; history unchanged: {after == before}; stopped listening: {!app.Voice.IsListening}");
@@ -116,26 +117,26 @@ public static class SelfTest
                 const string original = "this sentense have two mistake";
                 box.Text = original;
                 box.SelectAll(); // Fix spelling needs a selection
-                Key(0xE2, down: true);
+                Key(Vk.Oem102, down: true);
                 await Task.Delay(60);
-                Key(0x45, down: true); // E
-                Key(0x45, down: false);
+                Key(Vk.E, down: true); // E
+                Key(Vk.E, down: false);
                 await Task.Delay(60);
-                Key(0xE2, down: false);
+                Key(Vk.Oem102, down: false);
 
                 var bar = await WaitFor(() => Application.Current.Windows.OfType<CommandBar>().FirstOrDefault(w => w.IsActive), 10);
                 if (bar == null) return (ok: false, "the command bar did not open");
                 await Task.Delay(300);
-                Key(0x0D, down: true); // Enter: first Fix spelling in the list
-                Key(0x0D, down: false);
+                Key(Vk.Return, down: true); // Enter: first Fix spelling in the list
+                Key(Vk.Return, down: false);
 
                 var result = await WaitFor(() => bar.Result.Text.Length > 0 && bar.ResultPanel.Visibility == Visibility.Visible
                     ? bar.Result.Text : null, 40);
                 if (result == null) return (ok: false, "no result: " + bar.Status.Text);
                 await Task.Delay(200);
 
-                Key(0x0D, down: true); // Enter: replace
-                Key(0x0D, down: false);
+                Key(Vk.Return, down: true); // Enter: replace
+                Key(Vk.Return, down: false);
                 var field = await WaitFor(() => box.Text.Contains("sentense") || box.Text.Trim().Length == 0 ? null : box.Text, 15);
                 return (ok: field != null, "result: " + Trim(result) + "; box: " + Trim(box.Text));
             });
@@ -144,12 +145,12 @@ public static class SelfTest
             {
                 await Focus(window, box);
                 box.Text = "";
-                Key(0xE2, down: true);
+                Key(Vk.Oem102, down: true);
                 await Task.Delay(60);
-                Key(0x56, down: true); // V
-                Key(0x56, down: false);
+                Key(Vk.V, down: true); // V
+                Key(Vk.V, down: false);
                 await Task.Delay(60);
-                Key(0xE2, down: false);
+                Key(Vk.Oem102, down: false);
                 var text = await WaitFor(() => box.Text.Contains(Expected) ? box.Text : null, 10);
                 return (ok: text != null, text ?? "nothing pasted");
             });
@@ -193,9 +194,9 @@ public static class SelfTest
                 await Task.Delay(300);
 
                 var back = false;
-                Key(0xE2, true);
+                Key(Vk.Oem102, true);
                 for (var i = 0; i < 20 && !back; i++) { await Task.Delay(150); back = reinstalled; }
-                Key(0xE2, false);
+                Key(Vk.Oem102, false);
 
                 app.Hook.InstalledChanged -= OnBack;
                 app.Hook.LogKeyEvents = 12;
@@ -355,7 +356,7 @@ public static class SelfTest
                 if (i % 4 == 3)
                 {
                     Foreground.Bring(hwnd);
-                    Chord(0xA2, 0x53); // Ctrl+S, so the file can be read as well
+                    Chord(Vk.LControl, Vk.S); // Ctrl+S, so the file can be read as well
                     await Task.Delay(300);
                     try { saved = File.ReadAllText(file); } catch { }
                 }
@@ -367,9 +368,9 @@ public static class SelfTest
         {
             Foreground.Bring(hwnd);
             await Task.Delay(200);
-            Chord(0xA2, 0x53); // Ctrl+S
+            Chord(Vk.LControl, Vk.S); // Ctrl+S
             await Task.Delay(600);
-            Chord(0xA2, 0x57); // Ctrl+W
+            Chord(Vk.LControl, Vk.W); // Ctrl+W
             await Task.Delay(600);
             CloseWindow(hwnd);
         }
@@ -421,7 +422,7 @@ public static class SelfTest
             {
                 await Task.Delay(750);
                 Foreground.Bring(hwnd);
-                Chord(0xA2, 0x53); // Ctrl+S, so the words land on disk
+                Chord(Vk.LControl, Vk.S); // Ctrl+S, so the words land on disk
                 await Task.Delay(250);
                 try { text = File.ReadAllText(file); } catch { }
             }
@@ -451,9 +452,9 @@ public static class SelfTest
         if (!noticed) return (false, "the hook did not notice the administrator window");
 
         await Paster.CopyAsync(ClipboardSentinel);
-        app.Hook.FeedPolledKey(0xE2, true);
+        app.Hook.FeedPolledKey(Vk.Oem102, true);
         await Task.Delay(700);
-        app.Hook.FeedPolledKey(0xE2, false);
+        app.Hook.FeedPolledKey(Vk.Oem102, false);
         var copied = await WaitFor(() => Clipboard.ContainsText() && Clipboard.GetText().Contains(Expected) ? Clipboard.GetText() : null, 30);
         var message = await WaitFor(() => app.Pill.Message.Text.Contains("administrator") ? app.Pill.Message.Text : null, 5)
                       ?? app.Pill.Message.Text;
@@ -550,7 +551,7 @@ public static class SelfTest
         try
         {
             await BringAndWait(hwnd, 1500);
-            Chord(0xA2, 0x4B); // Ctrl+K
+            Chord(Vk.LControl, Vk.K); // Ctrl+K
             await Task.Delay(900);
             var field = await Task.Run(() => AutomationElement.FocusedElement);
             var placeholder = field?.Current.Name ?? "";
@@ -562,8 +563,8 @@ public static class SelfTest
                 await Task.Delay(500);
                 text = await Task.Run(() => ReadText(hwnd));
             }
-            Key(0x1B, down: true); // Esc closes Quick Switcher without navigating anywhere
-            Key(0x1B, down: false);
+            Key(Vk.Escape, down: true); // Esc closes Quick Switcher without navigating anywhere
+            Key(Vk.Escape, down: false);
             await Task.Delay(300);
 
             var pasted = text?.Contains(Expected) ?? false;
@@ -613,9 +614,9 @@ public static class SelfTest
             await Task.Delay(300);
             var since = DateTime.UtcNow;
 
-            Key(0xE2, true); await Task.Delay(80); // talk key held
-            Key(0x20, true); Key(0x20, false);    // hands-free, without releasing it
-            await Task.Delay(40); Key(0xE2, false);
+            Key(Vk.Oem102, true); await Task.Delay(80); // talk key held
+            Key(Vk.Space, true); Key(Vk.Space, false);    // hands-free, without releasing it
+            await Task.Delay(40); Key(Vk.Oem102, false);
             await Task.Delay(1200);
 
             GetWindowRect(hwnd, out var r); // screen coordinates of the marks window
@@ -625,9 +626,9 @@ public static class SelfTest
                 int x0 = r.Left + 120 + dx, y0 = r.Top + 140;
                 SetCursorPos(x0, y0);
                 await Task.Delay(60);
-                Key(0xA2, true); // Ctrl: held for the whole drag
+                Key(Vk.LControl, true); // Ctrl: held for the whole drag
                 for (var i = 0; i <= 24; i++) { SetCursorPos(x0 + i * 8, y0 + (i % 6) * 14); await Task.Delay(18); }
-                Key(0xA2, false);
+                Key(Vk.LControl, false);
             }
 
             await Drag(0);
@@ -636,7 +637,7 @@ public static class SelfTest
             await Task.Delay(800);
             var marked = app.Voice.MarkCount;
 
-            Key(0xE2, true); await Task.Delay(80); Key(0xE2, false); // talk key again: finish
+            Key(Vk.Oem102, true); await Task.Delay(80); Key(Vk.Oem102, false); // talk key again: finish
             int images = 0; var text = "";
             for (var i = 0; i < 80 && (images < 2 || !text.Contains(Expected)); i++)
             {
@@ -775,9 +776,9 @@ public static class SelfTest
 
     static async Task Hold(int ms)
     {
-        Key(0xE2, down: true); // the talk key
+        Key(Vk.Oem102, down: true); // the talk key
         await Task.Delay(ms);
-        Key(0xE2, down: false);
+        Key(Vk.Oem102, down: false);
     }
 
     /// <summary>Brings the test window to the front and puts the focus in the box.</summary>

@@ -253,7 +253,7 @@ public sealed class BridgeServer : IDisposable
             await c.SendAsync(new JsonObject
             {
                 ["type"] = "ready",
-                ["version"] = 1,
+                ["version"] = ProtocolVersion,
                 ["app"] = "lorravia",
                 ["appVersion"] = _appVersion,
                 ["platform"] = "windows",

@@ -233,9 +233,9 @@ public sealed class KeyboardHook : IDisposable
     private static bool IsPolled(int vk) => vk is >= 8 and <= 254
         // Shift, Ctrl and Alt also show up as their left and right keys, so the generic codes would only
         // add a second handling of the same key.
-        && vk is not (16 or 17 or 18)
+        && vk is not (Vk.Shift or Vk.Control or Vk.Menu)
         // The key this class sends itself to keep the Start menu from opening.
-        && vk != 232;
+        && vk != Vk.Blocker;
 
     private void Poll()
     {
@@ -312,7 +312,7 @@ public sealed class KeyboardHook : IDisposable
 
         if (decision.BlockMenuActivation)
         {
-            var inputs = new[] { Key(232, false, false), Key(232, true, false) };
+            var inputs = new[] { Key(Vk.Blocker, false, false), Key(Vk.Blocker, true, false) };
             SendInput((uint)inputs.Length, inputs, InputSize);
         }
 

@@ -24,7 +24,7 @@ public static class TalkKeyRules
             if (key.Part is KeyPart.Ctrl or KeyPart.LeftCtrl or KeyPart.Alt or KeyPart.LeftAlt or KeyPart.Shift)
                 return "That key is in too many shortcuts. Use Right Ctrl, Right Alt, a function key, or a combination such as Ctrl + Win.";
             // A plain key on its own types that letter everywhere, so it cannot be the way to talk.
-            if (key.Part == KeyPart.Other && !(key.Code is >= Vk.F1 and <= 135)
+            if (key.Part == KeyPart.Other && !(key.Code is >= Vk.F1 and <= Vk.F24)
                 && key.Code is not (Vk.Pause or Vk.Capital or Vk.Apps or Vk.Scroll))
                 return "A single typing key would stop that key from typing. Use a function key or a combination.";
         }

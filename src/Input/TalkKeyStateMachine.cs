@@ -24,11 +24,6 @@ public sealed class TalkKeyStateMachine
 {
     public enum Phase { Idle, Held, HandsFree, WaitRelease }
 
-    const int LShift = 0xA0, RShift = 0xA1;
-    const int LCtrl = 0xA2, RCtrl = 0xA3;
-    const int LAlt = 0xA4, RAlt = 0xA5;
-    const int AltKey = 0x12, LWin = 0x5B, RWin = 0x5C;
-
     /// The push-to-talk key as a combination.
     public Shortcut TalkShortcut { get; set; }
 
@@ -204,7 +199,7 @@ public sealed class TalkKeyStateMachine
                     return isAutoRepeat ? KeyDecision.Pass : new KeyDecision(TalkCommand.Smart, false, false);
                 }
                 // Ctrl pressed mid-recording passes through and keeps the recording.
-                if (vk is LCtrl or RCtrl)
+                if (vk is Vk.LControl or Vk.RControl)
                     return KeyDecision.Pass;
                 // The handsfree key locks the recording in.
                 if (vk == HandsFreeVk)
@@ -262,16 +257,16 @@ public sealed class TalkKeyStateMachine
 
     /// Either Shift, unless the talk chord uses it.
     public bool IsAskKey(int vk) =>
-        vk is LShift or RShift && !TalkShortcut.Contains(vk);
+        vk is Vk.LShift or Vk.RShift && !TalkShortcut.Contains(vk);
 
     /// Either Alt, or either Ctrl when the talk chord already uses an Alt key.
     /// A key the talk chord uses never counts.
     public bool IsSmartKey(int vk)
     {
         if (!SmartKeyEnabled || TalkShortcut.Contains(vk)) return false;
-        return TalkShortcut.Contains(LAlt) || TalkShortcut.Contains(RAlt)
-            ? vk is LCtrl or RCtrl
-            : vk is LAlt or RAlt;
+        return TalkShortcut.Contains(Vk.LMenu) || TalkShortcut.Contains(Vk.RMenu)
+            ? vk is Vk.LControl or Vk.RControl
+            : vk is Vk.LMenu or Vk.RMenu;
     }
 
     bool AskHeld()
@@ -306,7 +301,7 @@ public sealed class TalkKeyStateMachine
 
     /// Alt (either side) and the Windows keys.
     static bool IsMenuModifier(int vk) =>
-        vk is AltKey or LWin or RWin or LAlt or RAlt;
+        vk is Vk.Menu or Vk.LWin or Vk.RWin or Vk.LMenu or Vk.RMenu;
 
     /// Decide what to do with a key-up delivered by the keyboard hook.
     public KeyDecision KeyUp(int vk, DateTime now)

@@ -34,14 +34,14 @@ public static class Vk
     public const int RMenu = 0xA5;
 
     // Letters and digits are their ASCII codes.
-    public const int A = (int)'A';
-    public const int C = (int)'C';
-    public const int E = (int)'E';
-    public const int K = (int)'K';
-    public const int N = (int)'N';
-    public const int S = (int)'S';
-    public const int V = (int)'V';
-    public const int W = (int)'W';
+    public const int A = 'A';
+    public const int C = 'C';
+    public const int E = 'E';
+    public const int K = 'K';
+    public const int N = 'N';
+    public const int S = 'S';
+    public const int V = 'V';
+    public const int W = 'W';
 
     public const int Oem102 = 0xE2; // the extra key next to Left Shift, <> on most European layouts
     public const int Blocker = 0xE8; // an unassigned code

@@ -2,6 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using LorraVia.Input;
 using LorraVia.Native;
 using LorraVia.Platform;
 
@@ -257,17 +258,17 @@ public static class Paster
             // These terminals paste with left Shift+Insert.
             ? new[]
             {
-                Win32.Key(0xA0, false, false),
+                Win32.Key(Vk.LShift, false, false),
                 Win32.Key(Win32.VK_INSERT, false, true),
                 Win32.Key(Win32.VK_INSERT, true, true),
-                Win32.Key(0xA0, true, false),
+                Win32.Key(Vk.LShift, true, false),
             }
             // Everything else pastes with left Ctrl+V.
             : [
-                Win32.Key(0xA2, false, false),
+                Win32.Key(Vk.LControl, false, false),
                 Win32.Key(Win32.VK_V, false, false),
                 Win32.Key(Win32.VK_V, true, false),
-                Win32.Key(0xA2, true, false),
+                Win32.Key(Vk.LControl, true, false),
             ];
         Win32.SendInput((uint)keys.Length, keys, Win32.InputSize);
     }
@@ -278,8 +279,8 @@ public static class Paster
         while (DateTime.UtcNow < until)
         {
             if (!IsDown(Win32.VK_LWIN) && !IsDown(Win32.VK_RWIN) &&
-                !IsDown(0xA4) && !IsDown(0xA5) &&
-                !IsDown(0xA0) && !IsDown(0xA1) && !IsDown(0xA2) && !IsDown(0xA3))
+                !IsDown(Vk.LMenu) && !IsDown(Vk.RMenu) &&
+                !IsDown(Vk.LShift) && !IsDown(Vk.RShift) && !IsDown(Vk.LControl) && !IsDown(Vk.RControl))
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using System.Windows;
+using LorraVia.Input;
 using LorraVia.Native;
 
 namespace LorraVia.Output;
@@ -14,12 +15,6 @@ namespace LorraVia.Output;
 /// </summary>
 public static class SelectionReader
 {
-    private const int VkLWin = 0x5B, VkRWin = 0x5C;
-    private const int VkLShift = 0xA0, VkRShift = 0xA1;
-    private const int VkLControl = 0xA2, VkRControl = 0xA3;
-    private const int VkLMenu = 0xA4, VkRMenu = 0xA5;
-    private const int VkC = 0x43;
-
     public static bool IsTerminal(PasteTarget target) =>
         target.ProcessName is "WindowsTerminal" or "cmd" or "powershell" or "pwsh" or "warp"
             or "conhost" or "OpenConsole" or "wezterm-gui" or "mintty" or "alacritty" or "putty"
@@ -43,8 +38,8 @@ public static class SelectionReader
         // key by key: the modifier has to be down before the key it modifies
         Win32.INPUT[] inputs =
             [
-                Win32.Key(VkLControl, false), Win32.Key(VkC, false),
-                Win32.Key(VkC, true),         Win32.Key(VkLControl, true),
+                Win32.Key(Vk.LControl, false), Win32.Key(Vk.C, false),
+                Win32.Key(Vk.C, true),         Win32.Key(Vk.LControl, true),
             ];
         Win32.SendInput((uint)inputs.Length, inputs, Win32.InputSize);
 
@@ -80,8 +75,8 @@ public static class SelectionReader
     // Alt, Shift or Win becomes a different shortcut altogether.
     private static bool AnyModifierDown()
     {
-        int[] keys = [VkLWin, VkRWin, VkLMenu, VkRMenu,
-                      VkLShift, VkRShift, VkLControl, VkRControl];
+        int[] keys = [Vk.LWin, Vk.RWin, Vk.LMenu, Vk.RMenu,
+                      Vk.LShift, Vk.RShift, Vk.LControl, Vk.RControl];
         return keys.Any(k => (Win32.GetAsyncKeyState(k) & 0x8000) != 0);
     }
 }

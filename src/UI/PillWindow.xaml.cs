@@ -46,9 +46,6 @@ public partial class PillWindow : Window
     private static extern bool SetWindowPos(
         nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
 
-    const uint SWP_NOACTIVATE = 0x0010;
-    const uint SWP_NOSIZE = 0x0001;
-
     [DllImport("shcore.dll")]
     private static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
 
@@ -56,7 +53,7 @@ public partial class PillWindow : Window
     {
         var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         // WDA_EXCLUDEFROMCAPTURE: keeps the pill out of screen captures.
-        ScreenMarks.SetWindowDisplayAffinity(hwnd, 0x00000011);
+        ScreenMarks.SetWindowDisplayAffinity(hwnd, Win32.WDA_EXCLUDEFROMCAPTURE);
     }
 
     public PillWindow()
@@ -409,7 +406,7 @@ public partial class PillWindow : Window
         int x = info.rcWork.Left + (info.rcWork.Right - info.rcWork.Left - width) / 2;
         int y = info.rcWork.Bottom - height - (int)Math.Round(28 * dpi);
 
-        SetWindowPos(hwnd, new IntPtr(-1)/*TOPMOST*/, x, y, 0, 0, SWP_NOACTIVATE | SWP_NOSIZE);
+        SetWindowPos(hwnd, new IntPtr(-1)/*TOPMOST*/, x, y, 0, 0, Win32.SWP_NOACTIVATE | Win32.SWP_NOSIZE);
     }
 
     static double DpiFor(IntPtr monitor)

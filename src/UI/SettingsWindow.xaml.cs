@@ -272,7 +272,7 @@ public partial class SettingsWindow : Window
         {
             if (down)
             {
-                if (vk == 27)
+                if (vk == Vk.Escape)
                 {
                     Dispatcher.BeginInvoke(new Action(StopRecordingKey));
                     return;
@@ -316,12 +316,12 @@ public partial class SettingsWindow : Window
         {
             ShortcutKey key = vk switch
             {
-                16 or 160 or 161 => new ShortcutKey(KeyPart.Shift),
-                17 or 162 => vks.Count == 1 ? new ShortcutKey(KeyPart.LeftCtrl) : new ShortcutKey(KeyPart.Ctrl),
-                163 => vks.Count == 1 ? new ShortcutKey(KeyPart.RightCtrl) : new ShortcutKey(KeyPart.Ctrl),
-                18 or 164 => vks.Count == 1 ? new ShortcutKey(KeyPart.LeftAlt) : new ShortcutKey(KeyPart.Alt),
-                165 => vks.Count == 1 ? new ShortcutKey(KeyPart.RightAlt) : new ShortcutKey(KeyPart.Alt),
-                91 or 92 => new ShortcutKey(KeyPart.Win),
+                Vk.Shift or Vk.LShift or Vk.RShift => new ShortcutKey(KeyPart.Shift),
+                Vk.Control or Vk.LControl => vks.Count == 1 ? new ShortcutKey(KeyPart.LeftCtrl) : new ShortcutKey(KeyPart.Ctrl),
+                Vk.RControl => vks.Count == 1 ? new ShortcutKey(KeyPart.RightCtrl) : new ShortcutKey(KeyPart.Ctrl),
+                Vk.Menu or Vk.LMenu => vks.Count == 1 ? new ShortcutKey(KeyPart.LeftAlt) : new ShortcutKey(KeyPart.Alt),
+                Vk.RMenu => vks.Count == 1 ? new ShortcutKey(KeyPart.RightAlt) : new ShortcutKey(KeyPart.Alt),
+                Vk.LWin or Vk.RWin => new ShortcutKey(KeyPart.Win),
                 _ => new ShortcutKey(KeyPart.Other, vk)
             };
             if (!keys.Contains(key)) keys.Add(key);
@@ -526,7 +526,7 @@ public partial class SettingsWindow : Window
         ClearHistoryButton.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
 
         // The usage strip quietly tells you dictation is saving you keystrokes.
-        var used = _app.History.Recent(1000).Where(e => e.Kind != HistoryKind.Action && e.Text.Length > 0).ToList();
+        var used = _app.History.Recent(_app.Settings.HistoryLimit).Where(e => e.Kind != HistoryKind.Action && e.Text.Length > 0).ToList();
         var words = used.Sum(e => e.Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length);
         var seconds = used.Sum(e => e.DurationMs) / 1000.0;
         StatWords.Text = words.ToString("N0");

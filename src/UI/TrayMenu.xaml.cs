@@ -19,13 +19,9 @@ namespace LorraVia.UI;
 /// </summary>
 public partial class TrayMenu : Window
 {
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TOOLWINDOW = 0x80;
     private const int VK_LBUTTON = 0x01;
     private const int VK_RBUTTON = 0x02;
-    private const uint MONITOR_DEFAULTTONEAREST = 2;
     private const int HWND_TOPMOST = -1;
-    private const uint SWP_NOSIZE = 0x0001;
 
     [DllImport("user32.dll", EntryPoint = "SetWindowPos")]
     private static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
@@ -51,8 +47,8 @@ public partial class TrayMenu : Window
         SourceInitialized += (_, _) =>
         {
             var handle = new WindowInteropHelper(this).Handle;
-            int ex = Win32.GetWindowLong(handle, GWL_EXSTYLE);
-            Win32.SetWindowLong(handle, GWL_EXSTYLE, ex | WS_EX_TOOLWINDOW);
+            int ex = Win32.GetWindowLong(handle, Win32.GWL_EXSTYLE);
+            Win32.SetWindowLong(handle, Win32.GWL_EXSTYLE, ex | Win32.WS_EX_TOOLWINDOW);
         };
 
         Deactivated += (_, _) => { if (!Offscreen) Close(); };
@@ -92,7 +88,7 @@ public partial class TrayMenu : Window
         UpdateLayout();
 
         Win32.GetCursorPos(out var cursor);
-        var monitor = Win32.MonitorFromPoint(cursor, MONITOR_DEFAULTTONEAREST);
+        var monitor = Win32.MonitorFromPoint(cursor, Win32.MONITOR_DEFAULTTONEAREST);
         var screen = new Win32.MONITORINFO { cbSize = Marshal.SizeOf<Win32.MONITORINFO>() };
         Win32.GetMonitorInfo(monitor, ref screen);
 
@@ -106,7 +102,7 @@ public partial class TrayMenu : Window
         int top = Math.Clamp(cursor.Y - height, screen.rcWork.Top, screen.rcWork.Bottom - height);
 
         var handle = new WindowInteropHelper(this).Handle;
-        SetWindowPos(handle, new IntPtr(HWND_TOPMOST), left, top, 0, 0, SWP_NOSIZE);
+        SetWindowPos(handle, new IntPtr(HWND_TOPMOST), left, top, 0, 0, Win32.SWP_NOSIZE);
         LorraVia.Native.Foreground.Bring(handle);
         Activate();
 
