@@ -21,7 +21,7 @@ public sealed class AppServices : IDisposable
     // Last state written and pushed, so the timer and the state changes share one
     // writer and the pages are not told the same thing twice.
     JsonObject? _lastStatus;
-    DispatcherTimer? _adminLine;
+    DispatcherTimer? _adminLineTimer;
 
     public Storage.Settings Settings { get; }
     public Summer.SummerAccount Account { get; }
@@ -79,11 +79,11 @@ public sealed class AppServices : IDisposable
         Pill = new UI.PillWindow();
         // A gateway other than the default one (or LORRAVIA_DEV) lets that
         // gateway's pages reach the bridge too.
-        bool devHearing = gateway.ToString() != "https://www.voice-gateway.example/"
+        bool devOrigins = gateway.ToString() != "https://www.voice-gateway.example/"
                           || Environment.GetEnvironmentVariable("LORRAVIA_DEV") == "1";
-        Bridge = new Bridge.BridgeServer(() => Account.IsSignedIn, EffectiveTalkKey, Version, devHearing)
+        Bridge = new Bridge.BridgeServer(() => Account.IsSignedIn, EffectiveTalkKey, Version, devOrigins)
         {
-            DevGatewayOrigin = devHearing ? gateway.GetLeftPart(UriPartial.Authority) : null
+            DevGatewayOrigin = devOrigins ? gateway.GetLeftPart(UriPartial.Authority) : null
         };
 
         Status = new VoiceStatus(() => Account.IsSignedIn, () => EffectiveTalkKey, Platform.OtherVoiceTools.WisprFlowRunning);
@@ -214,11 +214,11 @@ public sealed class AppServices : IDisposable
     /// after an ordinary window has stayed in front for a few seconds.</summary>
     void OnAdminWindow(bool admin)
     {
-        _adminLine?.Stop();
+        _adminLineTimer?.Stop();
         if (admin) { Status.SetAdminWindow(true); LogKeyState("administrator window"); return; }
-        _adminLine = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
-        _adminLine.Tick += (_, _) => { _adminLine.Stop(); Status.SetAdminWindow(false); };
-        _adminLine.Start();
+        _adminLineTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+        _adminLineTimer.Tick += (_, _) => { _adminLineTimer.Stop(); Status.SetAdminWindow(false); };
+        _adminLineTimer.Start();
     }
 
     /// <summary>One line in the log about the keys, so the next bug report is already

@@ -38,10 +38,10 @@ public static class Diagnostics
             }
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(40) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("LorraVia/" + AppServices.Version + " (Windows; diagnose)");
-            var summer = new SummerAccount(http, SummerAccount.ResolveGateway(settings.Gateway), Platform.AppPaths.DataDir, null);
-            var api = new SummerApi(http, summer);
-            report["gateway"] = summer.Gateway.ToString();
-            report["signedIn"] = summer.IsSignedIn;
+            var account = new SummerAccount(http, SummerAccount.ResolveGateway(settings.Gateway), Platform.AppPaths.DataDir, null);
+            var api = new SummerApi(http, account);
+            report["gateway"] = account.Gateway.ToString();
+            report["signedIn"] = account.IsSignedIn;
 
             var timer = System.Diagnostics.Stopwatch.StartNew();
             using var reader = new NAudio.Wave.WaveFileReader(wavPath);
@@ -66,10 +66,10 @@ public static class Diagnostics
 
             timer.Restart();
             var fixPrompt = settings.Actions.Find(a => a.Id == "fix")?.Prompt ?? "Fix grammar.";
-            var fixed_ = await api.RunTextAsync(fixPrompt, transcript, CancellationToken.None, null, 4000);
+            var actionText = await api.RunTextAsync(fixPrompt, transcript, CancellationToken.None, null, 4000);
             report["actionMs"] = timer.ElapsedMilliseconds;
             report["actionModel"] = await api.DefaultModelAsync(CancellationToken.None);
-            report["actionText"] = fixed_;
+            report["actionText"] = actionText;
             report["ok"] = true;
         }
         catch (Exception ex)

@@ -382,14 +382,14 @@ public static class SelfTest
     /// </summary>
     static (string Name, string Path)? CodeEditor()
     {
-        var programs = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var machine = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         foreach (var (name, exe) in new[]
         {
             ("VS Code", Environment.GetEnvironmentVariable("LORRAVIA_SELFTEST_CODE") ?? ""),
-            ("VS Code", System.IO.Path.Combine(programs, "Programs", "Microsoft VS Code", "Code.exe")),
+            ("VS Code", System.IO.Path.Combine(localAppData, "Programs", "Microsoft VS Code", "Code.exe")),
             ("VS Code", System.IO.Path.Combine(machine, "Microsoft VS Code", "Code.exe")),
-            ("Cursor (VS Code)", System.IO.Path.Combine(programs, "Programs", "cursor", "Cursor.exe")),
+            ("Cursor (VS Code)", System.IO.Path.Combine(localAppData, "Programs", "cursor", "Cursor.exe")),
         })
             if (exe.Length > 0 && File.Exists(exe) && (File.Exists(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(exe)!, "resources.pak"))
                                                        || Directory.EnumerateFiles(System.IO.Path.GetDirectoryName(exe)!, "resources.pak", SearchOption.AllDirectories).Any()))

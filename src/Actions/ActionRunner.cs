@@ -163,10 +163,10 @@ public sealed class ActionRunner
         if (_ask is not null)
         {
             var firstSummer = true;
-            string? H() { var h = firstSummer ? "Summer" : null; firstSummer = false; return h; }
+            string? Summer() { var h = firstSummer ? "Summer" : null; firstSummer = false; return h; }
             if (context.HasSelection)
-                items.Add(new CommandItem { Name = "Send to Summer chat", Kind = CommandKind.SummerTool, Tool = SummerTool.SendToChat, GroupLabel = H() });
-            items.Add(new CommandItem { Name = "Open my game", Kind = CommandKind.SummerTool, Tool = SummerTool.OpenGame, GroupLabel = H() });
+                items.Add(new CommandItem { Name = "Send to Summer chat", Kind = CommandKind.SummerTool, Tool = SummerTool.SendToChat, GroupLabel = Summer() });
+            items.Add(new CommandItem { Name = "Open my game", Kind = CommandKind.SummerTool, Tool = SummerTool.OpenGame, GroupLabel = Summer() });
             items.Add(new CommandItem { Name = "Open the board", Kind = CommandKind.SummerTool, Tool = SummerTool.OpenBoard });
             if (context.HasSelection && _bridge?.FindSurfaceAction("new-note") is not null)
                 items.Add(new CommandItem { Name = "Add a note to the board", Kind = CommandKind.SummerTool, Tool = SummerTool.AddNote });

@@ -345,9 +345,9 @@ public sealed class BridgeServer : IDisposable
                 // Only a page connection reports a playtest outcome. id and reason are display
                 // text: trimmed, never parsed.
                 if (c.Origin == null) break;
-                var pid = msg["id"]?.GetValue<string>();
-                if (pid == null) break;
-                PlaytestAnswered?.Invoke(pid, type == "playtest.saved",
+                var noteId = msg["id"]?.GetValue<string>();
+                if (noteId == null) break;
+                PlaytestAnswered?.Invoke(noteId, type == "playtest.saved",
                     msg["reason"] is JsonValue r && r.TryGetValue<string>(out var reason) ? Trim(reason, 120) : null);
                 break;
             }

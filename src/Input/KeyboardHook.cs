@@ -267,9 +267,9 @@ public sealed class KeyboardHook : IDisposable
 
         // Left Ctrl with this scan code is the one Windows sends along with AltGr, not a key the user
         // pressed.
-        bool blindRightCtrl = vk == VK_LCONTROL && data.scanCode == 0x21D;
+        bool altGrLeftCtrl = vk == VK_LCONTROL && data.scanCode == 0x21D;
 
-        if (ours || blindRightCtrl || (!down && !up)) return CallNextHookEx(_hook, nCode, wParam, lParam);
+        if (ours || altGrLeftCtrl || (!down && !up)) return CallNextHookEx(_hook, nCode, wParam, lParam);
 
         if (LogKeyEvents > 0)
         {

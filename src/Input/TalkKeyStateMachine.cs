@@ -311,10 +311,10 @@ public sealed class TalkKeyStateMachine
 
         bool wasSwallowed = _swallowedDown.Remove(vk);
         bool inChord = TalkShortcut.Contains(vk);
-        bool currentChordLifted =
+        bool blockMenuActivation =
             (inChord && _chordUsedSinceModifiersDown && IsMenuModifier(vk))
             || (_modeKeyUsed && IsMenuModifier(vk));
-        var decision = new KeyDecision(TalkCommand.None, wasSwallowed, currentChordLifted);
+        var decision = new KeyDecision(TalkCommand.None, wasSwallowed, blockMenuActivation);
 
         switch (State)
         {

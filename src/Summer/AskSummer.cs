@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using LorraVia.Bridge;
 using LorraVia.Platform;
-using SummerPath = LorraVia.Platform.SummerEngineLauncher;
 
 namespace LorraVia.Summer;
 
@@ -46,8 +45,8 @@ public sealed class AskSummer
     /// </summary>
     internal Func<bool> LaunchEngine { get; set; } = () =>
     {
-        if (SummerPath.FindEngine() == null) return false;
-        SummerPath.Open();
+        if (SummerEngineLauncher.FindEngine() == null) return false;
+        SummerEngineLauncher.Open();
         return true;
     };
 

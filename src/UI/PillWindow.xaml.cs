@@ -400,11 +400,11 @@ public partial class PillWindow : Window
         var info = new LorraVia.Native.Win32.MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<LorraVia.Native.Win32.MONITORINFO>() };
         if (monitor == IntPtr.Zero || !LorraVia.Native.Win32.GetMonitorInfo(monitor, ref info)) return;
 
-        double dpi = DpiFor(monitor);
-        int width = (int)Math.Round(ActualWidth * dpi);
-        int height = (int)Math.Round(ActualHeight * dpi);
+        double scale = DpiFor(monitor);
+        int width = (int)Math.Round(ActualWidth * scale);
+        int height = (int)Math.Round(ActualHeight * scale);
         int x = info.rcWork.Left + (info.rcWork.Right - info.rcWork.Left - width) / 2;
-        int y = info.rcWork.Bottom - height - (int)Math.Round(28 * dpi);
+        int y = info.rcWork.Bottom - height - (int)Math.Round(28 * scale);
 
         SetWindowPos(hwnd, new IntPtr(-1)/*TOPMOST*/, x, y, 0, 0, Win32.SWP_NOACTIVATE | Win32.SWP_NOSIZE);
     }

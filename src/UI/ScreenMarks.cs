@@ -316,17 +316,17 @@ public sealed class ScreenMarks
         try
         {
             int w = area.Right - area.Left;
-            int hgt = area.Bottom - area.Top;
-            if (w <= 0 || hgt <= 0) return null;
+            int height = area.Bottom - area.Top;
+            if (w <= 0 || height <= 0) return null;
 
-            using System.Drawing.Bitmap bitmap = new(w, hgt, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using System.Drawing.Bitmap bitmap = new(w, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
             {
-                g.CopyFromScreen(area.Left, area.Top, 0, 0, new System.Drawing.Size(w, hgt), System.Drawing.CopyPixelOperation.SourceCopy);
+                g.CopyFromScreen(area.Left, area.Top, 0, 0, new System.Drawing.Size(w, height), System.Drawing.CopyPixelOperation.SourceCopy);
             }
             using MemoryStream png = new();
             bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-            return new ScreenCapture(offset, png.ToArray(), w, hgt);
+            return new ScreenCapture(offset, png.ToArray(), w, height);
         }
         catch (Exception ex) { Platform.Log.Error("Screenshot", ex); return null; }
     }

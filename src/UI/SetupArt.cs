@@ -71,8 +71,8 @@ internal static class SetupArt
         Border? firstOff = null;
         foreach (var stage in Enum.GetValues<MicrophoneAccess.Switch>())
         {
-            var mine = off.Contains(stage);
-            if (mine)
+            var isOff = off.Contains(stage);
+            if (isOff)
                 numbered++;
 
             var row = new Border
@@ -84,11 +84,11 @@ internal static class SetupArt
             row.SetResourceReference(Border.BackgroundProperty, "Canvas");
 
             var content = new DockPanel();
-            var (toggle, track) = Switch(on: !mine || off.Count == 0);
+            var (toggle, track) = Switch(on: !isOff || off.Count == 0);
             DockPanel.SetDock(toggle, Dock.Right);
             content.Children.Add(toggle);
 
-            if (mine)
+            if (isOff)
             {
                 var badge = Badge(numbered);
                 badge.Margin = new Thickness(0, 0, 8, 0);
@@ -219,7 +219,7 @@ internal static class SetupArt
     {
         var stack = new StackPanel();
 
-        var arrow = new Border
+        var callout = new Border
         {
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12, 8, 12, 8),
@@ -232,25 +232,25 @@ internal static class SetupArt
                 "Ink"
             ),
         };
-        arrow.SetResourceReference(Border.BackgroundProperty, "Paper");
-        arrow.SetResourceReference(Border.BorderBrushProperty, "Line");
-        arrow.BorderThickness = new Thickness(1);
-        stack.Children.Add(arrow);
+        callout.SetResourceReference(Border.BackgroundProperty, "Paper");
+        callout.SetResourceReference(Border.BorderBrushProperty, "Line");
+        callout.BorderThickness = new Thickness(1);
+        stack.Children.Add(callout);
 
         var bar = new Border { CornerRadius = new CornerRadius(10), Height = 44, Padding = new Thickness(14, 0, 14, 0) };
         bar.SetResourceReference(Border.BackgroundProperty, "Canvas");
         var content = new DockPanel();
-        var left = new StackPanel
+        var trayArea = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        DockPanel.SetDock(left, Dock.Right);
-        left.Children.Add(Sun(18));
-        left.Children.Add(
+        DockPanel.SetDock(trayArea, Dock.Right);
+        trayArea.Children.Add(Sun(18));
+        trayArea.Children.Add(
             Text("9:41", 12, FontWeights.Medium, "Secondary", new Thickness(14, 0, 0, 0))
         );
-        content.Children.Add(left);
+        content.Children.Add(trayArea);
 
         var apps = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         for (var i = 0; i < 5; i++)
@@ -467,13 +467,13 @@ internal static class SetupArt
 
         stack.Children.Add(Text("You are set", 18, FontWeights.SemiBold, "Ink", new Thickness(0, 16, 0, 14), center: true));
 
-        var keys = app.Status.KeyText;
+        var talk = app.Status.KeyText;
         foreach (var (key, label) in new[]
         {
-            (keys, "Hold to talk"),
+            (talk, "Hold to talk"),
             (app.Status.FreeKeyText, "Hands-free"),
-            (keys + " + Shift", "Ask Summer"),
-            (keys + " + " + app.Settings.ActionsKey, "Actions on selected text"),
+            (talk + " + Shift", "Ask Summer"),
+            (talk + " + " + app.Settings.ActionsKey, "Actions on selected text"),
         })
         {
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8), Width = 300 };
@@ -671,18 +671,18 @@ internal static class SetupArt
         var pause = TimeSpan.FromSeconds(1.3);
 
         // Onto the switch...
-        var away = new DoubleAnimation(60, 26, TimeSpan.FromSeconds(0.7))
+        var glideX = new DoubleAnimation(60, 26, TimeSpan.FromSeconds(0.7))
         {
             BeginTime = TimeSpan.FromSeconds(0.3),
             EasingFunction = new QuadraticEase(),
         };
-        Track(story, away, glide, "X");
-        var down = new DoubleAnimation(40, 8, TimeSpan.FromSeconds(0.7))
+        Track(story, glideX, glide, "X");
+        var glideY = new DoubleAnimation(40, 8, TimeSpan.FromSeconds(0.7))
         {
             BeginTime = TimeSpan.FromSeconds(0.3),
             EasingFunction = new QuadraticEase(),
         };
-        Track(story, down, glide, "Y");
+        Track(story, glideY, glide, "Y");
 
         // ...and the switch turns on when it lands.
         var slides = new DoubleAnimation(0, 20, TimeSpan.FromMilliseconds(220)) { BeginTime = pause };

@@ -93,9 +93,9 @@ public partial class TrayMenu : Window
         Win32.GetMonitorInfo(monitor, ref screen);
 
         var source = PresentationSource.FromVisual(this);
-        var dpi = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
-        int width = (int)(ActualWidth * dpi);
-        int height = (int)(ActualHeight * dpi);
+        var scale = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
+        int width = (int)(ActualWidth * scale);
+        int height = (int)(ActualHeight * scale);
 
         // Centred on the cursor and above it, kept inside the work area of that monitor.
         int left = Math.Clamp(cursor.X - width / 2, screen.rcWork.Left, screen.rcWork.Right - width);
