@@ -33,7 +33,7 @@ public static class Diagnostics
                 {
                     var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
                     await socket.ConnectAsync(pinnedIp, context.DnsEndPoint.Port, ct);
-                    return (Stream)new NetworkStream(socket, ownsSocket: true);
+                    return new NetworkStream(socket, ownsSocket: true);
                 };
             }
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(40) };

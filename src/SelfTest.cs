@@ -679,8 +679,7 @@ public static class SelfTest
     {
         Win32.GetWindowThreadProcessId(Win32.GetForegroundWindow(), out var pid);
         if (pid == 0 || pid == Environment.ProcessId) return false;
-        var elevated = Win32.IsProcessElevated(pid);
-        return elevated != false;
+        return Win32.IsProcessElevated(pid) != false;
     }
 
     /// <summary>
@@ -792,7 +791,7 @@ public static class SelfTest
 
     static void Key(int vk, bool down)
     {
-        var input = Win32.Key((ushort)vk, !down, false);
+        var input = Win32.Key(vk, !down, false);
         input.u.ki.dwExtraInfo = IntPtr.Zero;
         Win32.SendInput(1, new[] { input }, Win32.InputSize);
     }

@@ -550,7 +550,7 @@ public sealed class VoiceController : IDisposable
                     {
                         text = await _api.RunTextAsync(_settings.EffectivePolishPrompt, text, ct, null, 4000);
                     }
-                    catch (SummerApiException ex) when (ex.Kind != default(SummerApiError))
+                    catch (SummerApiException ex) when (ex.Kind != SummerApiError.SignedOut)
                     {
                         Log.Error("Smart Dictation failed, using the raw transcript", ex);
                     }

@@ -238,7 +238,7 @@ public sealed class VoiceStatus
 
     public JsonObject ToJson()
     {
-        var json = new JsonObject
+        return new JsonObject
         {
             ["type"] = "status",
             ["state"] = State,
@@ -260,8 +260,6 @@ public sealed class VoiceStatus
                     .ToArray()),
             ["message"] = Message,
         };
-
-        return json;
     }
 
     /// <summary>

@@ -46,7 +46,6 @@ internal static class Foreground
             if (attached) AttachThreadInput(mine, theirs, false);
         }
 
-        var after = Win32.GetForegroundWindow() == hwnd;
-        return after;
+        return Win32.GetForegroundWindow() == hwnd;
     }
 }

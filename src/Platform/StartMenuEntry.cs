@@ -47,7 +47,7 @@ public static class StartMenuEntry
             var type = Type.GetTypeFromProgID("WScript.Shell");
             if (type is null) return null;
             dynamic shell = Activator.CreateInstance(type)!;
-            return (string)((dynamic)shell.CreateShortcut(path)).TargetPath;
+            return (string)shell.CreateShortcut(path).TargetPath;
         }
         catch (Exception ex)
         {

@@ -74,13 +74,10 @@ public sealed class SummerApi
     public async Task<string> TranscribeAsync(EncodedAudio audio, TimeSpan duration, CancellationToken ct)
     {
         using var response = await SendAsync(() =>
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, new Uri(_account.Gateway, "api/transcribe"))
+            new HttpRequestMessage(HttpMethod.Post, new Uri(_account.Gateway, "api/transcribe"))
             {
                 Content = TranscribeForm(audio, duration),
-            };
-            return request;
-        }, ct);
+            }, ct);
 
         var body = await response.Content.ReadAsStringAsync(ct);
         var text = JsonNode.Parse(body)?["text"]?.GetValue<string>() ?? "";
@@ -109,8 +106,7 @@ public sealed class SummerApi
             return request;
         }, ct);
 
-        var text = ParseResponsesText(await response.Content.ReadAsStringAsync(ct));
-        return text;
+        return ParseResponsesText(await response.Content.ReadAsStringAsync(ct));
     }
 
     public async Task<string> DefaultModelAsync(CancellationToken ct)

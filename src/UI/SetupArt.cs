@@ -343,14 +343,13 @@ internal static class SetupArt
                     Height = 4,
                 };
                 bar.SetResourceReference(Rectangle.FillProperty, "WaveBar");
-                var capture = bar;
                 var amount = heights[i];
                 var grow = new DoubleAnimation(4, 4 + 10 * amount, TimeSpan.FromMilliseconds(260 + i * 40))
                 {
                     AutoReverse = true,
                     RepeatBehavior = RepeatBehavior.Forever,
                 };
-                capture.BeginAnimation(FrameworkElement.HeightProperty, grow);
+                bar.BeginAnimation(FrameworkElement.HeightProperty, grow);
                 waveform.Children.Add(bar);
             }
             pill.Child = waveform;
@@ -603,8 +602,7 @@ internal static class SetupArt
     {
         var bubble = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9) };
         bubble.SetResourceReference(Border.BackgroundProperty, "Cta");
-        var number = Text(n.ToString(), 10.5, FontWeights.SemiBold, "CtaText", default, center: true);
-        bubble.Child = number;
+        bubble.Child = Text(n.ToString(), 10.5, FontWeights.SemiBold, "CtaText", default, center: true);
         return bubble;
     }
 

@@ -92,8 +92,7 @@ public partial class TrayMenu : Window
         var screen = new Win32.MONITORINFO { cbSize = Marshal.SizeOf<Win32.MONITORINFO>() };
         Win32.GetMonitorInfo(monitor, ref screen);
 
-        var source = PresentationSource.FromVisual(this);
-        var scale = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
+        var scale = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
         int width = (int)(ActualWidth * scale);
         int height = (int)(ActualHeight * scale);
 
