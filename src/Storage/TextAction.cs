@@ -1,7 +1,7 @@
 namespace LorraVia.Storage;
 
-/// A named transformation applied to the clipboard or a selection: either a prompt appended
-/// to SelectionTransform.instructions as its final instruction, or a mechanical operation. One
+/// A named transformation applied to the clipboard or a selection: either a prompt given to
+/// SummerApi.RunTextAsync as its instructions, or a mechanical operation. One
 /// model call per invocation, `Apps` limits it to the frontmost executable, and a disabled
 /// action neither shows nor runs.
 public sealed class TextAction

@@ -159,7 +159,7 @@ public sealed class SummerApi
     }
 
     /// Session cookie attached per request; one refresh-and-retry on 401 after
-    /// InvalidateSession. The status table is SummerApi.ts:124-161 verbatim.
+    /// InvalidateSession. The status table is the TypeScript client's, verbatim.
     private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> build, CancellationToken ct)
     {
         for (var attempt = 0; attempt < 2; attempt++)
