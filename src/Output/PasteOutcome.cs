@@ -1,7 +1,3 @@
-using System.Windows.Automation;
-using LorraVia.Native;
-using WinClipboard = System.Windows.Clipboard;
-
 namespace LorraVia.Output;
 
 public enum PasteOutcome
