@@ -18,6 +18,8 @@ internal sealed class FakeGateway(Func<HttpRequestMessage, HttpResponseMessage>?
     public static readonly Uri Url = new("https://gateway.test/");
     public string Token { get; init; } = Jwt(DateTimeOffset.UtcNow.AddDays(1));
     public List<string> Sessions { get; } = [];
+    /// Awaited before a session is minted, so a test can act while one is under way.
+    public Task Minting { get; set; } = Task.CompletedTask;
 
     public static string Jwt(DateTimeOffset expires) =>
         "eyJhbGciOiJub25lIn0." + Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(
@@ -34,14 +36,15 @@ internal sealed class FakeGateway(Func<HttpRequestMessage, HttpResponseMessage>?
         return new SummerAccount(new HttpClient(this), Url, Directory.CreateTempSubdirectory("lorravia").FullName, summerDir);
     }
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         if (request.RequestUri!.AbsolutePath != "/api/auth/desktop-session")
-            return Task.FromResult(route!(request));
+            return route!(request);
+        await Minting;
         if (request.Headers.Authorization?.Parameter != Token)
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
+            return new HttpResponseMessage(HttpStatusCode.Unauthorized);
         Sessions.Add(Jwt(DateTimeOffset.UtcNow.AddHours(1)));
-        return Task.FromResult(Json(new { session = Sessions[^1], userId = "u1", email = "ada@example.com" }));
+        return Json(new { session = Sessions[^1], userId = "u1", email = "ada@example.com" });
     }
 }
 
@@ -74,7 +77,7 @@ public class SummerAccountTests
                     Assert.Equal("/api/auth/desktop-bridge?code=d1&format=json", request.RequestUri.PathAndQuery);
                     return FakeGateway.Json(new { session = bridged });
             }
-        });
+        }) { Token = "t1" };
         var http = new HttpClient(gateway);
         var account = new SummerAccount(http, FakeGateway.Url, Directory.CreateTempSubdirectory("lorravia").FullName,
             Directory.CreateTempSubdirectory("summer").FullName);
@@ -91,6 +94,15 @@ public class SummerAccountTests
         Assert.Equal(("ada@example.com", "LorraVia", 1), (account.Email, account.Source, changed));
         Assert.Equal(bridged, await account.GetSessionAsync(CancellationToken.None)); // the bridged one, not a new one
         Assert.Empty(gateway.Sessions);
+
+        // Signing out while a session is being minted leaves nothing of the account behind.
+        var minting = new TaskCompletionSource();
+        gateway.Minting = minting.Task;
+        var refresh = account.GetSessionAsync(CancellationToken.None, forceRefresh: true);
+        var signOut = account.SignOutAsync();
+        minting.SetResult();
+        await Task.WhenAll(refresh, signOut);
+        Assert.Equal((false, null), (account.IsSignedIn, account.Email));
     }
 
     [Theory]

@@ -191,10 +191,11 @@ public sealed class SummerAccount
 
     public Uri? PendingSignInUrl { get; private set; }
 
-    public void SignOut()
+    /// <summary>Under the gate, so a session refresh under way cannot bring the account back.</summary>
+    public async Task SignOutAsync()
     {
-        _account = null;
-        Save();
+        await _gate.WaitAsync();
+        try { _account = null; Save(); } finally { _gate.Release(); }
         Changed?.Invoke();
     }
 

@@ -695,9 +695,9 @@ public partial class SettingsWindow : Window
     private void OnWhySafeClick(object sender, RoutedEventArgs e) =>
         SummerAccount.OpenBrowser(Links.Trust);
 
-    private void OnSignOutClick(object sender, RoutedEventArgs e)
+    private async void OnSignOutClick(object sender, RoutedEventArgs e)
     {
-        _app.Account.SignOut();
+        await _app.Account.SignOutAsync();
     }
 
     private void OnCreditsClick(object sender, RoutedEventArgs e) => SummerAccount.OpenBrowser(_app.Api.CreditsUrl);
