@@ -12,6 +12,7 @@ public class ShortcutTests
     [InlineData("AltGr+<", "RightAlt+<")]
     [InlineData("Alt+Win+Space", "Win+Alt+Space")]
     [InlineData("Ctrl+0xBA", "Ctrl+0xBA")]
+    [InlineData("Ctrl+B+A", "Ctrl+A+B")]
     public void ParsesAnySpellingToOneSavedFormThatParsesBack(string typed, string saved)
     {
         var shortcut = Shortcut.Parse(typed);

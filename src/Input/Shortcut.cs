@@ -13,7 +13,7 @@ public sealed class Shortcut : IEquatable<Shortcut>
 
     public Shortcut(IEnumerable<ShortcutKey> keys)
     {
-        Keys = keys.Distinct().OrderBy(k => k.IsModifier ? 0 : 1).ThenBy(k => k.Part).ToList();
+        Keys = keys.Distinct().OrderBy(k => k.IsModifier ? 0 : 1).ThenBy(k => k.Part).ThenBy(k => k.Code).ToList();
         if (Keys.Count == 0) throw new ArgumentException("A shortcut needs at least one key.");
     }
 
