@@ -57,7 +57,7 @@ public sealed class HistoryStoreTests : IDisposable
     public void LatestSkipsOtherKindsAndFailedDictations()
     {
         _store.Add(HistoryKind.Dictation, "said earlier");
-        _store.Add(HistoryKind.Action, "fixed text");
+        for (var i = 0; i < 25; i++) _store.Add(HistoryKind.Action, "fixed text"); // many actions since
         _store.Add(HistoryKind.Dictation, "", outcome: "failed", error: "no network");
 
         Assert.Equal("said earlier", _store.Latest(HistoryKind.Dictation)?.Text);

@@ -127,7 +127,7 @@ public sealed class HistoryStore : IDisposable
 
     public HistoryEntry? Latest(HistoryKind? kind = null)
     {
-        foreach (var entry in Recent(20))
+        foreach (var entry in Recent(DefaultLimit))
         {
             if (kind is not null && entry.Kind != kind)
             {
