@@ -32,7 +32,8 @@ public static class Diagnostics
                 handler.ConnectCallback = async (context, ct) =>
                 {
                     var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-                    await socket.ConnectAsync(pinnedIp, context.DnsEndPoint.Port, ct);
+                    try { await socket.ConnectAsync(pinnedIp, context.DnsEndPoint.Port, ct); }
+                    catch { socket.Dispose(); throw; }
                     return new NetworkStream(socket, ownsSocket: true);
                 };
             }

@@ -589,6 +589,10 @@ public sealed class VoiceController : IDisposable
             Log.Error("Transcription", ex);
             Sounds.Error();
             _pill.ShowMessage("That didn't work. Your recording is kept for a retry.", "Retry", () => RetryAsync(), null);
+            if (surface != null && _bridge != null)
+            {
+                _bridge.CaptureCancelAsync(surface, captureId);
+            }
             return;
         }
 
