@@ -122,6 +122,12 @@ public sealed class BridgeTests : IDisposable
         await ask.SendAsync("move the door");
         var sent = await ReceiveAsync(engine);
         Assert.Equal(("chat.send", "move the door"), (Type(sent), sent!["text"]!.GetValue<string>()));
+
+        // An engine the bridge is closing (its message was too big) takes nothing: the Studio opens.
+        await engine.SendAsync(new byte[300 * 1024], WebSocketMessageType.Text, true, Timeout());
+        Assert.Null(await ReceiveAsync(engine));
+        await ask.SendAsync("open the gate");
+        Assert.Equal("http://127.0.0.1:9/studio?prompt=open%20the%20gate", opened?.AbsoluteUri);
     }
 
     [Fact]

@@ -400,7 +400,7 @@ public sealed class BridgeServer : IDisposable
     {
         var c = _connections.Values.FirstOrDefault(c => c.Client == "engine" && c.Ready);
         if (c == null) return false;
-        try { await c.SendAsync(message); return true; } catch { return false; }
+        try { return await c.SendAsync(message); } catch { return false; }
     }
 
     public async Task<bool> SendToBoardAsync(JsonObject message)
@@ -408,7 +408,7 @@ public sealed class BridgeServer : IDisposable
         var c = _connections.Values.FirstOrDefault(x =>
             x.Ready && x.Origin != null && (x.Client == "board" || (_known.TryGetValue(x.Id, out var s) && s.Surface == "board")));
         if (c == null) return false;
-        try { await c.SendAsync(message); return true; } catch { return false; }
+        try { return await c.SendAsync(message); } catch { return false; }
     }
 
     public async Task<bool> WaitForEngineAsync(TimeSpan timeout)
@@ -448,13 +448,13 @@ public sealed class BridgeServer : IDisposable
     }
 
     /// <summary>Makes the engine execute one of its own tools and returns a correlation
-    /// id; the ToolResult event delivers the outcome. Null when no engine is ready.</summary>
+    /// id; the ToolResult event delivers the outcome. Null when no engine is ready or the call did not go.</summary>
     public async Task<string?> CallEngineToolAsync(string name, JsonObject args)
     {
         var engine = _connections.Values.FirstOrDefault(c => c.Client == "engine" && c.Ready);
         if (engine == null) return null;
         var id = "t_" + Guid.NewGuid().ToString("N")[..12];
-        await engine.SendAsync(new JsonObject { ["type"] = "tool.call", ["id"] = id, ["name"] = name, ["args"] = args });
+        if (!await engine.SendAsync(new JsonObject { ["type"] = "tool.call", ["id"] = id, ["name"] = name, ["args"] = args })) return null;
         return id;
     }
 
@@ -506,12 +506,13 @@ public sealed class BridgeServer : IDisposable
         public string Client { get; set; } = "page";
         public bool Ready { get; set; }
 
-        public async Task SendAsync(JsonObject message)
+        /// <summary>False when the socket is closing or closed, so the message never went.</summary>
+        public async Task<bool> SendAsync(JsonObject message)
         {
-            if (Socket.State != WebSocketState.Open) return;
+            if (Socket.State != WebSocketState.Open) return false;
             await _send.WaitAsync();
-            try { await Socket.SendAsync(Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None); }
-            catch { /* closed mid-send */ }
+            try { await Socket.SendAsync(Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text, true, CancellationToken.None); return true; }
+            catch { return false; /* closed mid-send */ }
             finally { _send.Release(); }
         }
 
