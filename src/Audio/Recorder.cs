@@ -61,8 +61,12 @@ public sealed class Recorder : IDisposable
         using var devices = new MMDeviceEnumerator();
         if (microphoneId != null)
         {
-            var chosen = devices.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
-                .FirstOrDefault(d => d.ID == microphoneId);
+            MMDevice? chosen = null;
+            foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+            {
+                if (device.ID == microphoneId) { chosen = device; break; }
+                device.Dispose(); // every one passed over is a COM object of its own
+            }
             if (chosen != null)
             {
                 return chosen;
